@@ -71,9 +71,9 @@ namespace VoiceMeSetup
         {
             if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains(":") || relative.Split('/', '\\').Any(p => p == "..")) throw new InvalidOperationException("Ungueltiger Paketpfad.");
             var full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-            // The trailing backslash keeps a sibling such as "Voice.me2" from passing as a child
+            // The trailing separator keeps a sibling such as "Voice.me2" from passing as a child
             // of "Voice.me".
-            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Paketpfad ausserhalb der Installation.");
+            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Paketpfad ausserhalb der Installation.");
             Plain(full);
             return full;
         }
@@ -195,7 +195,7 @@ namespace VoiceMeSetup
             object shell = null, link = null;
             try
             {
-                shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
+                shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
                 link = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
                 link.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { target });
                 link.GetType().InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(target) });
@@ -203,8 +203,8 @@ namespace VoiceMeSetup
             }
             finally
             {
-                if (link != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
-                if (shell != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+                if (link != null && System.Runtime.InteropServices.Marshal.IsComObject(link)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
+                if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
             }
         }
         static T Exclusive<T>(string test, Func<T> action)
@@ -358,7 +358,7 @@ namespace VoiceMeSetup
                     File.Delete(NativePath(path));
                     // Collects each intermediate folder strictly below the version folder for
                     // later cleanup.
-                    for (var parent = Path.GetDirectoryName(path); parent != null && parent.StartsWith(directory + "\\", StringComparison.OrdinalIgnoreCase); parent = Path.GetDirectoryName(parent)) directories.Add(parent);
+                    for (var parent = Path.GetDirectoryName(path); parent != null && parent.StartsWith(directory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); parent = Path.GetDirectoryName(parent)) directories.Add(parent);
                 }
                 var version = Inside(directory, removal.Owned.manifest.path);
                 Verify(version, removal.Owned.manifest);
