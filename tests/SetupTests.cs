@@ -96,6 +96,28 @@ namespace VoiceMeSetup.Tests
         }
 
         [Fact]
+        public void UpdateKeepsOwnershipOfTheEarlierVersion()
+        {
+            var installation = Installation(TestRoot);
+            var version = Version(installation);
+            Passed(Check());
+            // Makes this an installation of an earlier version: its folder and the records naming it.
+            var earlier = Path.Combine(installation, "versions", "0.9.0-" + Package.GetProperty("build").GetString());
+            Directory.Move(version, earlier);
+            var manifest = Path.Combine(installation, "installation.json");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("versions/" + Path.GetFileName(version), "versions/" + Path.GetFileName(earlier)));
+
+            Passed(Check());
+            var versions = JsonDocument.Parse(File.ReadAllText(manifest)).RootElement.GetProperty("versions").EnumerateArray().Select(v => v.GetProperty("directory").GetString());
+            Assert.Equal(new[] { earlier, version }.Select(v => "versions/" + Path.GetFileName(v)), versions);
+            Assert.True(File.Exists(Path.Combine(earlier, ".voice-me-owned.json")));
+            Assert.True(File.Exists(Path.Combine(version, "Voice.me.exe")));
+
+            Passed(Check("--uninstall"));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(installation, "versions")));
+        }
+
+        [Fact]
         public void UninstallsFromCheckFolderOnlyWhatItOwns()
         {
             var installation = Installation(TestRoot);
