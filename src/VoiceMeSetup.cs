@@ -263,31 +263,41 @@ namespace VoiceMeSetup
                 // only through the final move, fully populated.
                 var staging = Inside(root, "staging-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(NativePath(staging));
-                using (var archive = ZipFile.OpenRead(NativePath(payloadPath)))
+                try
                 {
-                    // Equal counts plus a lookup for every listed path mean the archive holds
-                    // exactly the listed files. ToDictionary throws on entry names differing only
-                    // in case.
-                    if (archive.Entries.Count != package.files.Count) throw new InvalidOperationException("Die Paket-Dateiliste stimmt nicht.");
-                    var entries = archive.Entries.ToDictionary(e => e.FullName, StringComparer.OrdinalIgnoreCase);
-                    var installedBytes = 0;
-                    foreach (var file in package.files)
+                    using (var archive = ZipFile.OpenRead(NativePath(payloadPath)))
                     {
-                        ZipArchiveEntry entry;
-                        // The uncompressed length is compared before anything is written.
-                        if (!entries.TryGetValue(file.path, out entry) || entry.Length != file.bytes) throw new InvalidOperationException("Paketdatei fehlt: " + file.path);
-                        var target = Inside(staging, file.path);
-                        Directory.CreateDirectory(NativePath(Path.GetDirectoryName(target)));
-                        using (var input = entry.Open()) using (var output = new FileStream(NativePath(target), FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
-                        Verify(target, file);
-                        installedBytes++;
-                        // Progress runs from 5 to 95 by file count. For example, 50 of 200 files
-                        // gives 5 + 90*50/200 = 27.
-                        progress(5 + (int)(90L * installedBytes / package.files.Count), "Einrichten: " + installedBytes + " / " + package.files.Count);
+                        // Equal counts plus a lookup for every listed path mean the archive holds
+                        // exactly the listed files. ToDictionary throws on entry names differing only
+                        // in case.
+                        if (archive.Entries.Count != package.files.Count) throw new InvalidOperationException("Die Paket-Dateiliste stimmt nicht.");
+                        var entries = archive.Entries.ToDictionary(e => e.FullName, StringComparer.OrdinalIgnoreCase);
+                        var installedBytes = 0;
+                        foreach (var file in package.files)
+                        {
+                            ZipArchiveEntry entry;
+                            // The uncompressed length is compared before anything is written.
+                            if (!entries.TryGetValue(file.path, out entry) || entry.Length != file.bytes) throw new InvalidOperationException("Paketdatei fehlt: " + file.path);
+                            var target = Inside(staging, file.path);
+                            Directory.CreateDirectory(NativePath(Path.GetDirectoryName(target)));
+                            using (var input = entry.Open()) using (var output = new FileStream(NativePath(target), FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
+                            Verify(target, file);
+                            installedBytes++;
+                            // Progress runs from 5 to 95 by file count. For example, 50 of 200 files
+                            // gives 5 + 90*50/200 = 27.
+                            progress(5 + (int)(90L * installedBytes / package.files.Count), "Einrichten: " + installedBytes + " / " + package.files.Count);
+                        }
                     }
+                    Directory.CreateDirectory(NativePath(Path.GetDirectoryName(activeRoot)));
+                    Directory.Move(NativePath(staging), NativePath(activeRoot));
                 }
-                Directory.CreateDirectory(NativePath(Path.GetDirectoryName(activeRoot)));
-                Directory.Move(NativePath(staging), NativePath(activeRoot));
+                catch
+                {
+                    // A failed extraction or move removes the staging folder with everything written
+                    // so far.
+                    Directory.Delete(NativePath(staging), true);
+                    throw;
+                }
             }
             var shortcut = Path.Combine(menu, "Voice.me.lnk");
             // A fresh install never replaces a shortcut it did not create.
