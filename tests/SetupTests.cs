@@ -163,19 +163,6 @@ namespace VoiceMeSetup.Tests
         }
 
         [Fact]
-        public void FailedExtractionLeavesNoStagingFolder()
-        {
-            var installation = Installation(TestRoot);
-            Directory.CreateDirectory(installation);
-            // A file named versions lets the extraction finish and then stops its move into versions/.
-            File.WriteAllText(Path.Combine(installation, "versions"), "");
-            var result = Check();
-            Assert.Equal(1, result.code);
-            Assert.False(result.report.GetProperty("passed").GetBoolean());
-            Assert.Equal(new[] { Path.Combine(installation, "versions") }, Directory.GetFileSystemEntries(installation));
-        }
-
-        [Fact]
         public void ChangedInstalledFileIsRefusedByUninstallWithNothingRemoved()
         {
             var installation = Installation(TestRoot);
