@@ -272,7 +272,7 @@ namespace VoiceMeSetup
                         // in case.
                         if (archive.Entries.Count != package.files.Count) throw new InvalidOperationException("Die Paket-Dateiliste stimmt nicht.");
                         var entries = archive.Entries.ToDictionary(e => e.FullName, StringComparer.OrdinalIgnoreCase);
-                        var installedBytes = 0;
+                        var installedFiles = 0;
                         foreach (var file in package.files)
                         {
                             ZipArchiveEntry entry;
@@ -282,10 +282,10 @@ namespace VoiceMeSetup
                             Directory.CreateDirectory(NativePath(Path.GetDirectoryName(target)));
                             using (var input = entry.Open()) using (var output = new FileStream(NativePath(target), FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
                             Verify(target, file);
-                            installedBytes++;
+                            installedFiles++;
                             // Progress runs from 5 to 95 by file count. For example, 50 of 200 files
                             // gives 5 + 90*50/200 = 27.
-                            progress(5 + (int)(90L * installedBytes / package.files.Count), "Einrichten: " + installedBytes + " / " + package.files.Count);
+                            progress(5 + (int)(90L * installedFiles / package.files.Count), "Einrichten: " + installedFiles + " / " + package.files.Count);
                         }
                     }
                     Directory.CreateDirectory(NativePath(Path.GetDirectoryName(activeRoot)));
