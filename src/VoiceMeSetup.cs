@@ -370,9 +370,9 @@ namespace VoiceMeSetup
                     // later cleanup.
                     for (var parent = Path.GetDirectoryName(path); parent != null && parent.StartsWith(directory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); parent = Path.GetDirectoryName(parent)) directories.Add(parent);
                 }
-                var version = Inside(directory, removal.Owned.manifest.path);
-                Verify(version, removal.Owned.manifest);
-                File.Delete(NativePath(version));
+                var manifest = Inside(directory, removal.Owned.manifest.path);
+                Verify(manifest, removal.Owned.manifest);
+                File.Delete(NativePath(manifest));
                 // Longest paths first empty children before parents. Only empty folders are
                 // removed, so anything the user added keeps its folder.
                 foreach (var item in directories.OrderByDescending(x => x.Length))
