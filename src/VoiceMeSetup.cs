@@ -391,9 +391,8 @@ namespace VoiceMeSetup
             {
                 // The path travels as Base64 UTF-16, so quotes in it cannot break the script.
                 // -EncodedCommand likewise expects Base64 of UTF-16LE.
-                var taskPath = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(setupPath));
-                var expectedHash = installed.setup.sha256;
-                var command = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; $taskPath=[System.Text.Encoding]::Unicode.GetString([System.Convert]::FromBase64String('" + taskPath + "')); if(Test-Path -LiteralPath $taskPath){$taskHash=(Get-FileHash -LiteralPath $taskPath -Algorithm SHA256).Hash.ToLowerInvariant(); if($taskHash -eq '" + expectedHash + "'){Remove-Item -LiteralPath $taskPath -Force}}";
+                var encodedPath = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(setupPath));
+                var command = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; $setupPath=[System.Text.Encoding]::Unicode.GetString([System.Convert]::FromBase64String('" + encodedPath + "')); if(Test-Path -LiteralPath $setupPath){$setupHash=(Get-FileHash -LiteralPath $setupPath -Algorithm SHA256).Hash.ToLowerInvariant(); if($setupHash -eq '" + installed.setup.sha256 + "'){Remove-Item -LiteralPath $setupPath -Force}}";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"),
